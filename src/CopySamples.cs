@@ -450,10 +450,10 @@ namespace TrebuchetCore
                                             // The command text is usually a quoted exe path
                                             // followed by arguments. Cutting after the last ".exe"
                                             // drops the arguments, and Trim drops the spaces
-                                            // around the path.
+                                            // and the opening quote around the path.
                                             int pos = intellijlocation.ToLower().LastIndexOf(".exe");
                                             if (pos != -1)
-                                                intellijlocation = intellijlocation.Substring(0, pos + 4).Trim();
+                                                intellijlocation = intellijlocation.Substring(0, pos + 4).Trim(' ', '"');
                                         }
                                     }
                                 }

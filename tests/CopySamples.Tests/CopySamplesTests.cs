@@ -190,6 +190,22 @@ namespace TrebuchetCore.Tests
         }
 
         [Fact]
+        public void CopyTakesTheJdkOfTheIdeThatOpensIprFiles()
+        {
+            var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "idea", "bin")).FullName, "idea64.exe");
+            File.Copy(typeof(CopySamplesTests).Assembly.Location, exe);
+            var classesRoot = Path.Combine(Machine, "ClassesRoot");
+            SetValue(classesRoot, ".ipr", "", "IntelliJIdeaProjectFile");
+            SetValue(classesRoot, @"IntelliJIdeaProjectFile\shell\open\command", "", "\"" + exe + "\" \"%1\"");
+            WriteJdkTable(".IntelliJIdea2017", "1.8");
+            WriteJdkTable(".IdeaIC2019", "11");
+            Directory.SetLastWriteTime(Path.Combine(root, ".IntelliJIdea2017"), DateTime.Now.AddHours(-1));
+            File.WriteAllText(Path.Combine(Src, "Java", "project.ipr"), "<project><component name='ProjectRootManager' project-jdk-name='1.6'/></project>");
+            Run();
+            Assert.Equal("1.8", (string)XDocument.Load(Path.Combine(Samples, "project.ipr")).Root.Element("component").Attribute("project-jdk-name"));
+        }
+
+        [Fact]
         public void CopyThatFailsWarnsAndRecordsNothing()
         {
             File.WriteAllText(Samples, "a file in the way");
