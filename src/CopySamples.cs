@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -304,7 +305,7 @@ namespace TrebuchetCore
                 {
                     // When the user set the location, update is true. Existing folders are then
                     // only walked, and files are copied only into folders that had to be created.
-                    var err = CopyFolderAndSubs(destRoot, srcFolder, blnUserSetSamplesLocation, intellijJdk);
+                    var err = CopyFolderAndSubs(Path.Combine(destRoot, Path.GetFileName(srcFolder)), srcFolder, blnUserSetSamplesLocation, intellijJdk);
                     if (!string.IsNullOrEmpty(err))
                     {
                         MessageBox.Show(string.Format("Could not copy all samples.\nError: {0}", err), "Brightvale Catapult",
@@ -832,8 +833,8 @@ namespace TrebuchetCore
 
             /// <summary>
             /// Suffixes such as " (1)" are cut off before parsing, so "1.8 (1)" compares as 1.8.
-            /// When both sides parse as floats, 1.4 sorts above 1.35. Otherwise the strings are
-            /// compared as text.
+            /// When both sides parse as floats, with '.' as the decimal mark in every locale, 1.4 sorts
+            /// above 1.35. Otherwise the strings are compared as text.
             /// </summary>
             public int Compare(string x, string y)
             {
@@ -858,7 +859,8 @@ namespace TrebuchetCore
 
 
                 float f1, f2;
-                if (m.Success && n.Success && float.TryParse(x, out f1) && float.TryParse(y, out f2))
+                if (m.Success && n.Success && float.TryParse(x, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out f1) &&
+                    float.TryParse(y, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out f2))
                     return f1.CompareTo(f2);
 
                 return x.CompareTo(y);

@@ -10,7 +10,7 @@ namespace TrebuchetCore.Tests
     /// <summary>
     /// Each test runs the example as the calling program would, in a child process whose HOME (the
     /// documents folder and CurrentUser) and MONO_REGISTRY_PATH (LocalMachine and ClassesRoot) lie in
-    /// a temp folder of its own. The tests of one class run one after another, so that no two
+    /// a temp folder of its own, under a locale whose decimal mark is ','. The tests of one class run one after another, so that no two
     /// instances of the example run at once.
     /// </summary>
     public class CopySamplesTests : IDisposable
@@ -49,6 +49,7 @@ namespace TrebuchetCore.Tests
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Machine;
             info.EnvironmentVariables["classpath"] = classpath;
+            info.EnvironmentVariables["LANG"] = "de_DE.UTF-8";
             using (var process = Process.Start(info))
             {
                 var output = process.StandardOutput.ReadToEnd();
@@ -113,9 +114,9 @@ namespace TrebuchetCore.Tests
         public void CopyPlacesTheSamplesAndRecordsWhatItDid()
         {
             Assert.Contains("Samples folder: " + Samples + Environment.NewLine, Run());
-            Assert.Equal("sample", File.ReadAllText(Path.Combine(Samples, "readme.txt")));
-            Assert.Equal("app", File.ReadAllText(Path.Combine(Samples, "app", "a.txt")));
-            Assert.False(File.Exists(Path.Combine(Samples, "~$readme.txt")));
+            Assert.Equal("sample", File.ReadAllText(Path.Combine(Samples, "Java", "readme.txt")));
+            Assert.Equal("app", File.ReadAllText(Path.Combine(Samples, "Java", "app", "a.txt")));
+            Assert.False(File.Exists(Path.Combine(Samples, "Java", "~$readme.txt")));
             Assert.Equal(CopySamples.AssmVersion, GetValue(CurrentUser, Key, "sample-files-version"));
             Assert.Equal(Samples, GetValue(CurrentUser, Key, "sample-root-folder"));
             Assert.InRange(DateTime.Parse(GetValue(CurrentUser, Key, "sample-files-date")).ToUniversalTime(), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
@@ -125,30 +126,33 @@ namespace TrebuchetCore.Tests
         public void CopyMovesEarlierSamplesAside()
         {
             Run();
-            File.WriteAllText(Path.Combine(Samples, "app", "a.txt"), "edited");
+            File.WriteAllText(Path.Combine(Samples, "Java", "app", "a.txt"), "edited");
+            File.WriteAllText(Path.Combine(Src, "Java", "readme.txt"), "new");
             SetValue(CurrentUser, Key, "sample-files-version", "0.9.0.0");
             Run();
             var previous = Path.Combine(Samples, "Samples From Previous Installation");
-            Assert.Equal("edited", File.ReadAllText(Path.Combine(previous, "0.9.0.0", "app", "a.txt")));
-            Assert.Equal("app", File.ReadAllText(Path.Combine(Samples, "app", "a.txt")));
+            Assert.Equal("edited", File.ReadAllText(Path.Combine(previous, "0.9.0.0", "Java", "app", "a.txt")));
+            Assert.Equal("app", File.ReadAllText(Path.Combine(Samples, "Java", "app", "a.txt")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(Samples, "Java", "readme.txt")));
             Assert.Equal(CopySamples.AssmVersion, GetValue(CurrentUser, Key, "sample-files-version"));
 
             // With no version stored, the saved samples go into the next numbered folder.
             Directory.CreateDirectory(Path.Combine(previous, "Samples from old version 3"));
             SetValue(CurrentUser, Key, "sample-files-version", null);
             Run();
-            Assert.Equal("app", File.ReadAllText(Path.Combine(previous, "Samples from old version 4", "app", "a.txt")));
+            Assert.Equal("app", File.ReadAllText(Path.Combine(previous, "Samples from old version 4", "Java", "app", "a.txt")));
         }
 
         [Fact]
         public void CopyFillsOnlyNewFoldersOfTheLocationTheUserStored()
         {
             var chosen = Directory.CreateDirectory(Path.Combine(root, "chosen")).FullName;
-            File.WriteAllText(Path.Combine(chosen, "readme.txt"), "mine");
+            Directory.CreateDirectory(Path.Combine(chosen, "Java"));
+            File.WriteAllText(Path.Combine(chosen, "Java", "readme.txt"), "mine");
             SetValue(CurrentUser, Key, "sample-root-folder", chosen);
             Assert.Contains("Samples folder: " + chosen + Environment.NewLine, Run());
-            Assert.Equal("mine", File.ReadAllText(Path.Combine(chosen, "readme.txt")));
-            Assert.Equal("app", File.ReadAllText(Path.Combine(chosen, "app", "a.txt")));
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(chosen, "Java", "readme.txt")));
+            Assert.Equal("app", File.ReadAllText(Path.Combine(chosen, "Java", "app", "a.txt")));
             Assert.False(Directory.Exists(Samples));
         }
 
@@ -163,7 +167,7 @@ namespace TrebuchetCore.Tests
             File.WriteAllText(Path.Combine(Src, "Java", "build.xml"),
                 "<project><property name='windward_jars' value='../../jars'/><property name='servlet_jar' value='/nowhere/servlet-api.jar'/></project>");
             Run();
-            var values = XDocument.Load(Path.Combine(Samples, "build.xml")).Root.Elements("property").Select(p => (string)p.Attribute("value"));
+            var values = XDocument.Load(Path.Combine(Samples, "Java", "build.xml")).Root.Elements("property").Select(p => (string)p.Attribute("value"));
             Assert.Equal(new[] { jars, servlet }, values);
         }
 
@@ -181,10 +185,10 @@ namespace TrebuchetCore.Tests
                 "<orderEntry type='module-library'><library><CLASSES><root url='file://$MODULE_DIR$/../../../lib'/></CLASSES></library></orderEntry></component></module>");
             Run(classpath: "/elsewhere/bar.jar;" + jar);
 
-            var project = XDocument.Load(Path.Combine(Samples, "project.ipr")).Root;
+            var project = XDocument.Load(Path.Combine(Samples, "Java", "project.ipr")).Root;
             Assert.Equal("10", (string)project.Element("component").Attribute("project-jdk-name"));
             Assert.Equal("jar://" + jar + "!/", (string)project.Descendants("root").Single().Attribute("url"));
-            var module = XDocument.Load(Path.Combine(Samples, "app", "app.iml")).Root;
+            var module = XDocument.Load(Path.Combine(Samples, "Java", "app", "app.iml")).Root;
             Assert.Equal("10", (string)module.Descendants("orderEntry").First().Attribute("jdkName"));
             Assert.Equal("file://" + lib, (string)module.Descendants("root").Single().Attribute("url"));
         }
@@ -202,7 +206,7 @@ namespace TrebuchetCore.Tests
             Directory.SetLastWriteTime(Path.Combine(root, ".IntelliJIdea2017"), DateTime.Now.AddHours(-1));
             File.WriteAllText(Path.Combine(Src, "Java", "project.ipr"), "<project><component name='ProjectRootManager' project-jdk-name='1.6'/></project>");
             Run();
-            Assert.Equal("1.8", (string)XDocument.Load(Path.Combine(Samples, "project.ipr")).Root.Element("component").Attribute("project-jdk-name"));
+            Assert.Equal("1.8", (string)XDocument.Load(Path.Combine(Samples, "Java", "project.ipr")).Root.Element("component").Attribute("project-jdk-name"));
         }
 
         [Fact]
