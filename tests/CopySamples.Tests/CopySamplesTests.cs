@@ -10,8 +10,8 @@ namespace TrebuchetCore.Tests
     /// <summary>
     /// Each test runs the example as the calling program would, in a child process whose HOME (the
     /// documents folder and CurrentUser) and MONO_REGISTRY_PATH (LocalMachine and ClassesRoot) lie in
-    /// a temp folder of its own, under a locale whose decimal mark is ','. The tests of one class run one after another, so that no two
-    /// instances of the example run at once.
+    /// a temp folder of its own, under a locale whose decimal mark is ','. The tests of one class run
+    /// one after another, so that no two instances of the example run at once.
     /// </summary>
     public class CopySamplesTests : IDisposable
     {
