@@ -762,36 +762,36 @@ namespace TrebuchetCore
                 return null;
 
             var prefix = urlJar.Substring(0, m.Groups[1].Index);
-            var campus = m.Groups[2].Value.ToLower();
+            var jarName = m.Groups[2].Value.ToLower();
             var postfix = urlJar.Substring(m.Groups[2].Index + m.Groups[2].Length);
 
             // jesperIO-1.5.0.jar
             foreach (var jar in classJars)
-                if ((Path.GetFileName(jar) ?? "").ToLower() == campus)
+                if ((Path.GetFileName(jar) ?? "").ToLower() == jarName)
                     return (prefix + jar + postfix).Replace('\\', '/');
 
             // jesperIO-1.5.jar
-            var a = RemoveVersionNumber(campus);
-            if (a != null)
+            var withoutVersion = RemoveVersionNumber(jarName);
+            if (withoutVersion != null)
             {
-                a = a.ToLower();
+                withoutVersion = withoutVersion.ToLower();
                 foreach (var jar in classJars)
                 {
-                    var b = Path.GetFileName(jar);
-                    if (b != null && RemoveVersionNumber(b.ToLower()) == a)
+                    var classJarName = Path.GetFileName(jar);
+                    if (classJarName != null && RemoveVersionNumber(classJarName.ToLower()) == withoutVersion)
                         return (prefix + jar + postfix).Replace('\\', '/');
                 }
             }
 
             // activation109.jar
-            var ab = RemoveJdkNumber(campus);
-            if (ab != null)
+            var withoutJdk = RemoveJdkNumber(jarName);
+            if (withoutJdk != null)
             {
-                ab = ab.ToLower();
+                withoutJdk = withoutJdk.ToLower();
                 foreach (var jar in classJars)
                 {
-                    var ba = Path.GetFileName(jar);
-                    if (ba != null && RemoveJdkNumber(ba.ToLower()) == ab)
+                    var classJarName = Path.GetFileName(jar);
+                    if (classJarName != null && RemoveJdkNumber(classJarName.ToLower()) == withoutJdk)
                         return (prefix + jar + postfix).Replace('\\', '/');
                 }
             }
