@@ -188,7 +188,7 @@ namespace TrebuchetCore
                     {
                         // Directory.Move throws an IOException when the target already exists, for
                         // example when this version's folder was filled by an earlier save.
-                        Directory.Move(localFolder, Path.Combine(moveTo));
+                        Directory.Move(localFolder, moveTo);
                     }
                     catch (IOException)
                     {
@@ -245,7 +245,7 @@ namespace TrebuchetCore
                     {
                         XDocument docXml = LoadXml(intellijJdkLoc);
                         // Comparison: version compare doesn't always work when name is like "1.8 (1)", so compare actual number part
-                        IList<string> jdkList = docXml.Descendants("jdk")
+                        List<string> jdkList = docXml.Descendants("jdk")
                             .Select(element => element.Element("name"))
                             .Where(elemName => elemName != null)
                             .Select(elemName => elemName.Attribute("value"))
@@ -254,7 +254,7 @@ namespace TrebuchetCore
                             .ToList();
                         if (jdkList.Count > 0)
                         {
-                            (jdkList as List<string>).Sort(new JdkVerComparer());
+                            jdkList.Sort(new JdkVerComparer());
                             intellijJdk = jdkList[jdkList.Count - 1];
                         }
                     }
@@ -346,7 +346,7 @@ namespace TrebuchetCore
             {
                 // This is the version of the assembly holding this code. It is compared to the
                 // stored "sample-files-version" to decide whether a copy is needed.
-                var cur = System.Reflection.Assembly.GetExecutingAssembly().FullName;
+                var cur = Assembly.GetExecutingAssembly().FullName;
                 AssemblyName objApp = new AssemblyName(cur);
                 return string.Format("{0}.{1}.{2}.{3}", objApp.Version.Major, objApp.Version.Minor, objApp.Version.Build, objApp.Version.Revision);
             }
