@@ -478,19 +478,19 @@ namespace TrebuchetCore
                 }
 
                 // Find \user\.IntelliJIdea* folder; assume that it is the only one
-                string intellijFolder = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".."));
+                string userFolder = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".."));
                 if (!string.IsNullOrEmpty(intellijVer))
                 {
-                    string prefix = Path.Combine(intellijFolder, ".IntelliJIdea" + intellijVer);
+                    string prefix = Path.Combine(userFolder, ".IntelliJIdea" + intellijVer);
                     if (Directory.Exists(prefix))
                         return prefix;
-                    prefix = Path.Combine(intellijFolder, ".IdeaIC" + intellijVer);
+                    prefix = Path.Combine(userFolder, ".IdeaIC" + intellijVer);
                     if (Directory.Exists(prefix))
                         return prefix;
                 }
                 var folders = new List<string>();
-                folders.AddRange(Directory.GetDirectories(intellijFolder, ".IntelliJIdea*", SearchOption.TopDirectoryOnly));
-                folders.AddRange(Directory.GetDirectories(intellijFolder, ".IdeaIC*", SearchOption.TopDirectoryOnly));
+                folders.AddRange(Directory.GetDirectories(userFolder, ".IntelliJIdea*", SearchOption.TopDirectoryOnly));
+                folders.AddRange(Directory.GetDirectories(userFolder, ".IdeaIC*", SearchOption.TopDirectoryOnly));
                 if (folders.Count == 0)
                 {
                     Trap.trap();
