@@ -180,7 +180,7 @@ namespace TrebuchetCore
             // files in destRoot stay where they are.
             foreach (string localFolder in Directory.GetDirectories(destRoot))
             {
-                if (localFolder != Path.Combine(destRoot, "Samples From Previous Installation"))
+                if (localFolder != oldSamplesRootDir)
                 {
                     var dir = new DirectoryInfo(localFolder);
                     string moveTo = Path.Combine(dest, dir.Name);
@@ -211,11 +211,10 @@ namespace TrebuchetCore
         private static int GetFolderSaveNumber(string oldSamplesDir, string desiredName)
         {
             // get all folders w/ path like "e:\Old Samples\My Folder"
-            var a = Directory.GetDirectories(oldSamplesDir, "*" + desiredName + "*");
+            var folders = Directory.GetDirectories(oldSamplesDir, "*" + desiredName + "*");
             // This counts every folder whose name merely contains desiredName, so "lib" also
             // counts "mylib". One existing match gives 2.
-            int modifiedFileCount = a.Length;
-            return ++modifiedFileCount;
+            return folders.Length + 1;
         }
 
         /// <summary>
